@@ -1,0 +1,3 @@
+namespace Platform.Receipts.Primitives.Documents.Modifiers {
+    public sealed record NormalizedItem(long Total, long? Modifier, long PrintedTotal);
+}
