@@ -43,11 +43,14 @@ namespace Platform.Receipts.Primitives.Tests {
         {
             var excluded = ReceiptRawNormalizer.Normalize(Receipt(900, Item("Milk", 2, 500, 1000) with { Discount = -100 }));
             var included = ReceiptRawNormalizer.Normalize(Receipt(900, Item("Milk", 2, 500, 900) with { Discount = -100 }));
+            var summed = ReceiptRawNormalizer.Normalize(Receipt(900, Item("Milk", 2, 500, 1000) with { Discount = -100 }) with { Discount = -100 });
 
             Assert.Equal(new NormalizedItem(900, -100, 1000), excluded.Items.Single());
             Assert.True(excluded.Totals.ItemTotalsChanged);
             Assert.Equal(new NormalizedItem(900, -100, 900), included.Items.Single());
             Assert.False(included.Totals.ItemTotalsChanged);
+            Assert.Equal(new NormalizedItem(900, -100, 1000), summed.Items.Single());
+            Assert.Null(summed.Totals.CheckModifier);
         }
 
         [Fact]
