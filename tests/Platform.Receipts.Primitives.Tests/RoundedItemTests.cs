@@ -10,7 +10,7 @@ namespace Platform.Receipts.Primitives.Tests {
         [Theory]
         [InlineData(1, 399, 199)]
         [InlineData(0, 600, 399)]
-        [InlineData(100, 600, 300)]
+        [InlineData(101, 600, 399)]
         public void GivesNullWhenNoSingleItemExplainsTheAmount(long amount, long first, long second) =>
             Assert.Null(ReceiptRawNormalizer.RoundedItem(amount, new[] { first, second }));
     }
