@@ -77,9 +77,9 @@ public static class ReceiptRawNormalizer
                 return null;
             for (var i = 0; i < totals.Count; i++)
             {
-                var fractionalA = totals[i] % MinorUnitsPerCurrencyUnit != 0;
-                var integerB = (totals[i] + amount) % MinorUnitsPerCurrencyUnit == 0;
-                if (fractionalA && integerB)
+                var fractional = totals[i] % MinorUnitsPerCurrencyUnit != 0;
+                var wholeWithAmount = (totals[i] + amount) % MinorUnitsPerCurrencyUnit == 0;
+                if (fractional && wholeWithAmount)
                 {
                     if (unique.HasValue)
                         return null;
