@@ -194,19 +194,19 @@ public static class ReceiptRawNormalizer
                 (hypothesis.DiscountIncluded[i] ? 0 : x.Discount ?? 0) +
                 (hypothesis.MarkupIncluded[i] ? 0 : x.Markup ?? 0)).ToArray();
             var itemsAfter = total.Sum();
-            var notPrintedModifiers = items.Sum(x => (x.Discount ?? 0) + (x.Markup ?? 0));
+            var itemModifiers = items.Sum(x => (x.Discount ?? 0) + (x.Markup ?? 0));
             var extra = paid - itemsAfter;
 
             if (extra == 0) // same as itemsAfter == paid
             {
-                var hidden = printedCheckModifier is { } v && v != notPrintedModifiers ? v - notPrintedModifiers : 0;
+                var hidden = printedCheckModifier is { } v && v != itemModifiers ? v - itemModifiers : 0;
                 var role = printedCheckModifier is null
                     ? CheckModifierRole.None
                     : hidden == 0 ? CheckModifierRole.SummaryOfItems : CheckModifierRole.SummaryOfHidden;
                 return new Reading(hypothesis, total, itemsAfter, 0, hidden, 0, role);
             }
             {
-                if (printedCheckModifier is { } v && (v == extra || v == notPrintedModifiers + extra))
+                if (printedCheckModifier is { } v && (v == extra || v == itemModifiers + extra))
                     return new Reading(hypothesis, total, itemsAfter, extra, 0, 0, CheckModifierRole.OnCheck);
                 return new Reading(hypothesis, total, itemsAfter, extra, 0, Math.Abs(extra),
                     printedCheckModifier != null ? CheckModifierRole.Unexplained : CheckModifierRole.NotPrinted);
