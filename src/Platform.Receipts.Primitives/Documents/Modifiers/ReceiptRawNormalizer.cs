@@ -190,10 +190,10 @@ public static class ReceiptRawNormalizer
 
         private static Reading Read(long paid, IReadOnlyList<Modifiers> items, Hypothesis hypothesis, long? printedCheckModifier)
         {
-            var total = items.Select((x, i) => x.Total +
+            var totals = items.Select((x, i) => x.Total +
                 (hypothesis.DiscountIncluded[i] ? 0 : x.Discount ?? 0) +
                 (hypothesis.MarkupIncluded[i] ? 0 : x.Markup ?? 0)).ToArray();
-            var itemsAfter = total.Sum();
+            var itemsAfter = totals.Sum();
             var itemModifiers = items.Sum(x => (x.Discount ?? 0) + (x.Markup ?? 0));
             var extra = paid - itemsAfter;
 
@@ -203,12 +203,12 @@ public static class ReceiptRawNormalizer
                 var role = printedCheckModifier is null
                     ? CheckModifierRole.None
                     : hidden == 0 ? CheckModifierRole.SummaryOfItems : CheckModifierRole.SummaryOfHidden;
-                return new Reading(hypothesis, total, itemsAfter, 0, hidden, 0, role);
+                return new Reading(hypothesis, totals, itemsAfter, 0, hidden, 0, role);
             }
             {
                 if (printedCheckModifier is { } v && (v == extra || v == itemModifiers + extra))
-                    return new Reading(hypothesis, total, itemsAfter, extra, 0, 0, CheckModifierRole.OnCheck);
-                return new Reading(hypothesis, total, itemsAfter, extra, 0, Math.Abs(extra),
+                    return new Reading(hypothesis, totals, itemsAfter, extra, 0, 0, CheckModifierRole.OnCheck);
+                return new Reading(hypothesis, totals, itemsAfter, extra, 0, Math.Abs(extra),
                     printedCheckModifier != null ? CheckModifierRole.Unexplained : CheckModifierRole.NotPrinted);
             }
         }
